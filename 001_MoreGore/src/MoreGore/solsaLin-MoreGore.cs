@@ -326,6 +326,7 @@ public class ZombieGore
 
             if (Vector3.Distance(ep.position, __instance.position) < 2f)
                 closeRangeKill = true;
+            if (closeRangeKill) BloodSpillEffect(__instance);
         }
     }
 
