@@ -17,6 +17,7 @@ public static class Log
     static void write(string _line) { Lines.Add(_line); Console.WriteLine(_line); }
     public static void Out(string _txt) => write("INF " + _txt);
     public static void Warning(string _txt) => write("WRN " + _txt);
+    public static void Error(string _txt) => write("ERR " + _txt);
 }
 
 public class Mod { public string Name, Path; }
