@@ -104,7 +104,7 @@ public class RadioTests
     public void T4_DialogWindow()
     {
         EntityPlayerLocal player = Start();
-        OpenRadio(player);
+        Assert.Equal(new[] { "npcFastTravel_done" }, OpenRadio(player));
         Assert.Equal(("npcFastTravel", "start", "Radio Operator", 150f), (Window(player).CurrentDialog.ID, Window(player).CurrentDialog.CurrentStatement.ID, RespondentName(player), player.GetCVar("$FastTravelCost")));
         Assert.Equal(new Vector3(2.5f, -0.25f, 2.5f), player.OverrideLookAt);
         Assert.Equal((false, false), TraderMapOpen(player));

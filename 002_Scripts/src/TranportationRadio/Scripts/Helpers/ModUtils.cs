@@ -138,7 +138,7 @@ public static class ModUtils
 				}
 			}
 			IMapChunkDatabase mapDatabase = player.ChunkObserver.mapDatabase;
-			bool hasMarker = mapDatabase.Contains(WorldChunkCache.MakeChunkKey(World.toChunkXZ(player.markerPosition.x), World.toChunkXZ(player.markerPosition.z)));
+			bool hasMarker = player.markerPosition != Vector3i.zero && mapDatabase.Contains(WorldChunkCache.MakeChunkKey(World.toChunkXZ(player.markerPosition.x), World.toChunkXZ(player.markerPosition.z)));
 			if (hasMarker)
 			{
 				returnlist.Add(new Vector3i[2] { player.markerPosition, Vector3i.one });
