@@ -106,7 +106,7 @@ public class ZombieGore
         if (!config.corpseDespawnGoreEffect) return;
         if (__instance is EntityAnimal || __instance is EntityEnemy)
         {
-            Vector3 pos = (Vector3)Vector3i.zero;
+            Vector3 pos;
             if (__result == Vector3i.zero) pos = __instance.position + new Vector3(0, 0.3f, 0);
             else pos = World.blockToTransformPos(__result) + new Vector3(0f, 0.5f, 0f);
             GameManager.Instance.SpawnParticleEffectServer(new ParticleEffect("blockdestroy_organic", pos, Quaternion.identity, 1f, Color.white), -1, false, true);
@@ -167,7 +167,6 @@ public class ZombieGore
         if (Time.time - lastBloodSpillTime < 0.5f) return;
         lastBloodSpillTime = Time.time;
 
-        GameObject SpillPrefab = BloodSpill;
         string hit = "Spine1";
         if (__instance.bodyDamage.bodyPartHit == EnumBodyPartHit.Head) hit = "Head";
 
@@ -183,15 +182,15 @@ public class ZombieGore
         {
             BloodSplatterPositionList[chunk.ChunkPos].Add(blockPos); //add block to blodSpillPos list
 
-            GameObject go = GameObject.Instantiate(SpillPrefab);
+            GameObject go = GameObject.Instantiate(BloodSpill);
             if (go == null) return;
 
             go.transform.name = "BloodSpill";
             go.transform.parent = GameUtils.FindDeepChildActive(__instance.RootTransform, hit);
             go.transform.localRotation = __instance.qrotation;
             go.transform.localPosition = Vector3.zero;
-            ParticleSystem[] component = go.transform.GetComponentsInChildren<ParticleSystem>();
-            if (component != null) component[4].startSize = config.BloodSplatSizeMultipler;
+            ParticleSystem[] particleSystems = go.transform.GetComponentsInChildren<ParticleSystem>();
+            if (particleSystems != null) particleSystems[4].startSize = config.BloodSplatSizeMultipler;
 
             if (!BloodSpilledList.ContainsKey(chunk.ChunkPos))
             {
@@ -258,7 +257,7 @@ public class ZombieGore
     public static bool motionBlurEnabled = false;
 
     [HarmonyPatch(typeof(XUiC_OptionsVideo), "applyChanges")]
-    public static void postfix()
+    public static void ApplyChangesPostfix()
     {
         try
         {
@@ -273,14 +272,14 @@ public class ZombieGore
 
     [HarmonyPatch(typeof(Rigidbody), "AddForce")]
     [HarmonyPatch(new Type[] { typeof(Vector3), typeof(ForceMode) })]
-    public static void postfix1(Vector3 force)
+    public static void AddForcePostfix(Vector3 force)
     {
         ModLogger.warn("AddForce: " + force);
     }
 
     [HarmonyPatch(typeof(Rigidbody), "AddTorque")]
     [HarmonyPatch(new Type[] { typeof(Vector3), typeof(ForceMode) })]
-    public static void postfix2(Vector3 torque)
+    public static void AddTorquePostfix(Vector3 torque)
     {
         ModLogger.warn("AddTorque: " + torque);
     }
@@ -300,11 +299,11 @@ public class ZombieGore
         var dm = DismembermentManager.Instance;
         if (dm != null)
         {
-            Transform transform1 = dm.parts[dm.parts.Count - 1].detachT;
-            if (transform1)
+            Transform detachT = dm.parts[dm.parts.Count - 1].detachT;
+            if (detachT)
             {
-                Rigidbody componentInChildren = transform1.GetComponentInChildren<Rigidbody>();
-                if (componentInChildren) componentInChildren.AddForce((__instance.entity.GetLookVector() * -2.5f) + (Vector3.up * 2.5f), ForceMode.Impulse);
+                Rigidbody rigidbody = detachT.GetComponentInChildren<Rigidbody>();
+                if (rigidbody) rigidbody.AddForce((__instance.entity.GetLookVector() * -2.5f) + (Vector3.up * 2.5f), ForceMode.Impulse);
             }
         }
     }
@@ -512,30 +511,30 @@ public class WeaponProps
     [HarmonyPatch(typeof(ItemClass), "Init")]
     public static void postfix(DataItem<int> ___HoldType, ItemAction[] ___Actions, string ___localizedName)
     {
-        ItemActionDynamic itemActionDynamic = null;
-        ItemActionDynamic itemActionDynamic2 = null;
+        ItemActionDynamic primaryAction = null;
+        ItemActionDynamic secondaryAction = null;
 
         if (___Actions.Length > 1)
         {
-            itemActionDynamic = ___Actions[0] as ItemActionDynamic;
-            itemActionDynamic2 = ___Actions[1] as ItemActionDynamic;
+            primaryAction = ___Actions[0] as ItemActionDynamic;
+            secondaryAction = ___Actions[1] as ItemActionDynamic;
         }
 
-        if (itemActionDynamic2 != null)
+        if (secondaryAction != null)
         {
             if (___HoldType.Value == 65 || ___HoldType.Value == 33 || ___HoldType.Value == 18 || ___HoldType.Value == 17)
             {
-                itemActionDynamic2.DamageType = EnumDamageTypes.Piercing;
-                ModLogger.warn(___localizedName + " DamageType set to: " + itemActionDynamic2.DamageType);
+                secondaryAction.DamageType = EnumDamageTypes.Piercing;
+                ModLogger.warn(___localizedName + " DamageType set to: " + secondaryAction.DamageType);
             }
         }
-        if (itemActionDynamic != null && itemActionDynamic2 != null)
+        if (primaryAction != null && secondaryAction != null)
         {
             if (___HoldType.Value == 36 || ___HoldType.Value == 58)
             {
-                itemActionDynamic.DamageType = EnumDamageTypes.Slashing;
-                itemActionDynamic2.DamageType = EnumDamageTypes.Slashing;
-                ModLogger.warn(___localizedName + " DamageType set to: " + itemActionDynamic2.DamageType);
+                primaryAction.DamageType = EnumDamageTypes.Slashing;
+                secondaryAction.DamageType = EnumDamageTypes.Slashing;
+                ModLogger.warn(___localizedName + " DamageType set to: " + secondaryAction.DamageType);
             }
         }
     }
@@ -546,7 +545,7 @@ public class NoDisintegrate
 {
     [HarmonyPrefix]
     [HarmonyPatch(typeof(EntityAlive), "damageEntityLocal")]
-    public static void prefix1(EntityAlive __instance)
+    public static void DamageEntityLocalPrefix(EntityAlive __instance)
     {
         __instance.canDisintegrate = false;
     }
@@ -554,7 +553,7 @@ public class NoDisintegrate
 
     [HarmonyPrefix]
     [HarmonyPatch(typeof(AvatarZombieController), "RemoveLimb")]
-    public static void prefix2(EntityAlive __instance)
+    public static void RemoveLimbPrefix(EntityAlive __instance)
     {
         var dm = DismembermentManager.Instance;
         if ((dm != null ? dm.parts.Count : 0) >= 25)
