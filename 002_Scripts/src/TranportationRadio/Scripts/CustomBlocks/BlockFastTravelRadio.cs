@@ -42,9 +42,9 @@ public class BlockFastTravelRadio : BlockActivate
 					_player.SetCVar("ft_" + poiAtPosition.id, 1f);
 				}
 			}
-			LocalPlayerUI uIForPlayer = LocalPlayerUI.GetUIForPlayer(_player as EntityPlayerLocal);
-			uIForPlayer.windowManager.CloseAllOpenWindows();
-			uIForPlayer.windowManager.Open("dialog", true, false, true);
+			LocalPlayerUI playerUI = LocalPlayerUI.GetUIForPlayer(_player);
+			playerUI.windowManager.CloseAllOpenWindows();
+			playerUI.windowManager.Open("dialog", true, false, true);
 			return true;
 		}
 		return false;

@@ -3,22 +3,22 @@ using UnityEngine;
 
 public static class ModUtils
 {
-	public static Vector3 GetLookAtPos(WorldRayHitInfo hitInfo2, World _world)
+	public static Vector3 GetLookAtPos(WorldRayHitInfo hitInfo, World _world)
 	{
-		ChunkCluster chunkCluster = _world.ChunkClusters[hitInfo2.hit.clrIdx];
+		ChunkCluster chunkCluster = _world.ChunkClusters[hitInfo.hit.clrIdx];
 		if (chunkCluster == null)
 		{
-			return hitInfo2.hit.pos;
+			return hitInfo.hit.pos;
 		}
-		IChunk chunkSync = chunkCluster.GetChunkSync(World.toChunkXZ(hitInfo2.hit.blockPos.x), World.toChunkY(hitInfo2.hit.blockPos.y), World.toChunkXZ(hitInfo2.hit.blockPos.z));
+		IChunk chunkSync = chunkCluster.GetChunkSync(World.toChunkXZ(hitInfo.hit.blockPos.x), World.toChunkY(hitInfo.hit.blockPos.y), World.toChunkXZ(hitInfo.hit.blockPos.z));
 		if (chunkSync == null)
 		{
-			return hitInfo2.hit.pos;
+			return hitInfo.hit.pos;
 		}
-		BlockEntityData blockEntity = chunkSync.GetBlockEntity(hitInfo2.hit.blockPos);
+		BlockEntityData blockEntity = chunkSync.GetBlockEntity(hitInfo.hit.blockPos);
 		if (blockEntity == null || !blockEntity.bHasTransform)
 		{
-			return hitInfo2.hit.pos;
+			return hitInfo.hit.pos;
 		}
 		return blockEntity.transform.position + blockEntity.transform.up * -0.25f;
 	}
@@ -27,8 +27,8 @@ public static class ModUtils
 	{
 		if (entityPlayer.isEntityRemote)
 		{
-			ConnectionManager.Instance.SendPackage((NetPackage)NetPackageManager.GetPackage<NetPackageCloseAllWindows>().Setup(entityPlayer.entityId), _onlyClientsAttachedToAnEntity: false, entityPlayer.entityId);
-			ConnectionManager.Instance.Clients.ForEntityId(entityPlayer.entityId).SendPackage((NetPackage)NetPackageManager.GetPackage<NetPackageTeleportPlayer>().Setup(position));
+			ConnectionManager.Instance.SendPackage(NetPackageManager.GetPackage<NetPackageCloseAllWindows>().Setup(entityPlayer.entityId), _onlyClientsAttachedToAnEntity: false, entityPlayer.entityId);
+			ConnectionManager.Instance.Clients.ForEntityId(entityPlayer.entityId).SendPackage(NetPackageManager.GetPackage<NetPackageTeleportPlayer>().Setup(position));
 		}
 		else
 		{
@@ -43,42 +43,42 @@ public static class ModUtils
 
 	public static bool DestinationChunkLoaded(World _world, Vector3i _prefabPosition, Vector3i _prefabSize)
 	{
-		int num = World.toChunkXZ(_prefabPosition.x - 1);
-		int num2 = World.toChunkXZ(_prefabPosition.x + _prefabSize.x + 1);
-		int num3 = World.toChunkXZ(_prefabPosition.z - 1);
-		int num4 = World.toChunkXZ(_prefabPosition.z + _prefabSize.z + 1);
-		int num5 = num;
-		while (num5 <= num2)
+		int minChunkX = World.toChunkXZ(_prefabPosition.x - 1);
+		int maxChunkX = World.toChunkXZ(_prefabPosition.x + _prefabSize.x + 1);
+		int minChunkZ = World.toChunkXZ(_prefabPosition.z - 1);
+		int maxChunkZ = World.toChunkXZ(_prefabPosition.z + _prefabSize.z + 1);
+		int chunkX = minChunkX;
+		while (chunkX <= maxChunkX)
 		{
-			int num6 = num3;
-			while (num6 <= num4)
+			int chunkZ = minChunkZ;
+			while (chunkZ <= maxChunkZ)
 			{
-				Chunk chunk = _world.GetChunkSync(num5, num6) as Chunk;
+				Chunk chunk = _world.GetChunkSync(chunkX, chunkZ) as Chunk;
 				if (chunk == null)
 				{
 					return false;
 				}
-				num6++;
+				chunkZ++;
 			}
-			num5++;
+			chunkX++;
 		}
 		return true;
 	}
 
 	public static Vector3i GetHelipadPosition(World _world, Vector3i _prefabPosition, Vector3i _prefabSize)
 	{
-		int num = World.toChunkXZ(_prefabPosition.x - 1);
-		int num2 = World.toChunkXZ(_prefabPosition.x + _prefabSize.x + 1);
-		int num3 = World.toChunkXZ(_prefabPosition.z - 1);
-		int num4 = World.toChunkXZ(_prefabPosition.z + _prefabSize.z + 1);
+		int minChunkX = World.toChunkXZ(_prefabPosition.x - 1);
+		int maxChunkX = World.toChunkXZ(_prefabPosition.x + _prefabSize.x + 1);
+		int minChunkZ = World.toChunkXZ(_prefabPosition.z - 1);
+		int maxChunkZ = World.toChunkXZ(_prefabPosition.z + _prefabSize.z + 1);
 		Rect rect = new Rect(_prefabPosition.x, _prefabPosition.z, _prefabSize.x, _prefabSize.z);
-		int num5 = num;
-		while (num5 <= num2)
+		int chunkX = minChunkX;
+		while (chunkX <= maxChunkX)
 		{
-			int num6 = num3;
-			while (num6 <= num4)
+			int chunkZ = minChunkZ;
+			while (chunkZ <= maxChunkZ)
 			{
-				Chunk chunk = _world.GetChunkSync(num5, num6) as Chunk;
+				Chunk chunk = _world.GetChunkSync(chunkX, chunkZ) as Chunk;
 				if(chunk != null)
 				{
 					List<Vector3i> helipadBlocks = chunk.IndexedBlocks["Helipad"];
@@ -94,9 +94,9 @@ public static class ModUtils
 						}
 					}
 				}
-				num6++;
+				chunkZ++;
 			}
-			num5++;
+			chunkX++;
 		}
 		return Vector3i.zero;
 	}
