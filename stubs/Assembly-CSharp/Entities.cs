@@ -268,9 +268,3 @@ namespace Audio
 {
     public static class Manager { public static void PlayInsidePlayerHead(string _soundGroupName) => Log.Out("Sound " + _soundGroupName); }
 }
-
-namespace Platform
-{
-    // The game's platform services; the radio imports the namespace and uses none of them.
-    public class PlatformManager { }
-}

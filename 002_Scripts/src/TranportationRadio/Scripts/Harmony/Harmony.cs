@@ -2,11 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
 using Audio;
-using Platform;
 
 namespace Harmony
 {
@@ -72,7 +70,7 @@ namespace Harmony
 			yield return new WaitForSeconds(teleportDelay);
 			entityPlayer.lastTimeTraderStationChecked = Time.time + 5f;
 			ModUtils.DoTeleport(entityPlayer, position, price);
-			yield return new WaitUntil(new Func<bool>(() => ModUtils.DestinationChunkLoaded(entityPlayer.world, target[0], target[1])));
+			yield return new WaitUntil(() => ModUtils.DestinationChunkLoaded(entityPlayer.world, target[0], target[1]));
 			if(target[1] == Vector3i.one)
 			{
 				position = target[0];
@@ -102,9 +100,9 @@ namespace Harmony
 			{
 				return;
 			}
-			var traderList = ModUtils.GetTargetList(player);
+			var targetList = ModUtils.GetTargetList(player);
 			var traderIndex = int.Parse(__instance.Value);
-			var target = traderList[traderIndex];
+			var target = targetList[traderIndex];
 			Vector3 destinationPosition = target[0].ToVector3();
 			Vector3 playerPosition = player.GetPosition();
 			destinationPosition.y = 0f;
@@ -168,14 +166,14 @@ namespace Harmony
 
 	[HarmonyPatch(typeof(XUiC_DialogWindowGroup))]
 	[HarmonyPatch("OnOpen")]
-	public class OverrideOnOpen
+	public class OverrideDialogWindowOnOpen
 	{
 		public static bool Prefix(XUiC_DialogWindowGroup __instance)
 		{
 			WorldRayHitInfo hitInfo = __instance.xui.playerUI.entityPlayer.HitInfo;
 			if (hitInfo.bHitValid && hitInfo.hit.blockValue.Block is BlockFastTravelRadio)
 			{
-				__instance.xui.playerUI.entityPlayer.SetCVar("$FastTravelCost", (float)Block.GetBlockByName("radioHam").Properties.GetInt(__instance.xui.playerUI.entityPlayer.IsInTrader ? "TravelCost" : "TravelCostOutsideTrader"));
+				__instance.xui.playerUI.entityPlayer.SetCVar("$FastTravelCost", Block.GetBlockByName("radioHam").Properties.GetInt(__instance.xui.playerUI.entityPlayer.IsInTrader ? "TravelCost" : "TravelCostOutsideTrader"));
 				__instance.IsOpen = true;
 				for (int i = 0; i < __instance.children.Count; i++)
 				{
@@ -224,7 +222,7 @@ namespace Harmony
 
 	[HarmonyPatch(typeof(XUiC_DialogResponseList))]
 	[HarmonyPatch("OnOpen")]
-	public class OverrideOnOpen2
+	public class OverrideResponseListOnOpen
 	{
 		public static bool Prefix(XUiC_DialogResponseList __instance)
 		{
@@ -269,7 +267,7 @@ namespace Harmony
 
     [HarmonyPatch(typeof(XUiC_MapArea))]
     [HarmonyPatch("OnOpen")]
-    public class OnOpen
+    public class OverrideMapAreaOnOpen
     {
         public static bool Prefix(XUiC_MapArea __instance)
         {
@@ -290,7 +288,7 @@ namespace Harmony
 
     [HarmonyPatch(typeof(XUiView))]
     [HarmonyPatch("OnOpen")]
-    public class OnOpen2
+    public class OverrideViewOnOpen
     {
         public static bool Prefix(XUiView __instance)
         {
@@ -316,7 +314,7 @@ namespace Harmony
 		public static void Postfix(EntityPlayerLocal ___entityPlayerLocal)
 		{
 			var radioHam = Block.GetBlockByName("radioHam");
-			___entityPlayerLocal.SetCVar("$FastTravelCost", (float)radioHam.Properties.GetInt("TravelCost"));
+			___entityPlayerLocal.SetCVar("$FastTravelCost", radioHam.Properties.GetInt("TravelCost"));
 		}
 	}
 
