@@ -25,7 +25,7 @@ public class MoreGoreTests
     static int Splats() => int.Parse(Run("moregore").Split(' ').Last());
 
     [Fact]
-    public void M2_KillingBlowDismemberment()
+    public void KillingBlowDismemberment()
     {
         Start();
         var dead = Spawn<EntityEnemy>(10, 10);
@@ -44,7 +44,7 @@ public class MoreGoreTests
     }
 
     [Fact]
-    public void M3_BloodSpray()
+    public void BloodSpray()
     {
         Start();
         var zombie = Spawn<EntityEnemy>(10, 5);
@@ -58,7 +58,7 @@ public class MoreGoreTests
     }
 
     [Fact]
-    public void M4_LimbGore()
+    public void LimbGore()
     {
         Start();
         var zombie = Spawn<EntityEnemy>(10, 10);
@@ -80,7 +80,7 @@ public class MoreGoreTests
     }
 
     [Fact]
-    public void M5_BloodSplats()
+    public void BloodSplats()
     {
         EntityPlayerLocal player = Start();
         EntityEnemy zombie = CloseKill(player, 10, 1);
@@ -90,9 +90,9 @@ public class MoreGoreTests
         Assert.Contains("Blood splats removed: 2", Run("moregore clear"));
     }
 
-    // Also M1: a changed config.json is read.
+    // Also: a changed config.json is read.
     [Fact]
-    public void M5_OnePerBlockLimitsUnloadAndReset()
+    public void BloodSplatsOnePerBlockLimitsUnloadAndReset()
     {
         EntityPlayerLocal player = Start();
         CloseKill(player, 10, 1.2f);
@@ -115,7 +115,7 @@ public class MoreGoreTests
     }
 
     [Fact]
-    public void M6_CorpseGore()
+    public void CorpseGore()
     {
         Start();
         var zombie = Spawn<EntityEnemy>(10, 10.3f, 0.7f);
@@ -132,7 +132,7 @@ public class MoreGoreTests
     }
 
     [Fact]
-    public void M7_Bodies()
+    public void Bodies()
     {
         Start();
         var corpse = Spawn<EntityEnemy>(10, 10);
@@ -152,7 +152,7 @@ public class MoreGoreTests
     }
 
     [Fact]
-    public void M8_NoAssetUnload()
+    public void NoAssetUnload()
     {
         Start();
         GameManager.Instance.unloadAssetsDuration = 1195f;

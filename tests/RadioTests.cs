@@ -64,7 +64,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void T1_RadioBlockFromBlocksXml()
+    public void RadioBlockFromBlocksXml()
     {
         Assert.Contains("INF  Loading Patch: Harmony.FastTravel", LoadLog);
         Block radio = Block.GetBlockByName("radioHam");
@@ -72,7 +72,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void T2_TradersVisited()
+    public void TradersVisited()
     {
         EntityPlayerLocal player = Start();
         Visit(player, Prefab(1, 100, "Trader Jen"), Prefab(2, 200, "House", false));
@@ -85,7 +85,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void T3_RadioBlock()
+    public void RadioBlock()
     {
         EntityPlayerLocal player = Start();
         Assert.True(Activate(player));
@@ -101,7 +101,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void T4_DialogWindow()
+    public void DialogWindow()
     {
         EntityPlayerLocal player = Start();
         Assert.Equal(new[] { "npcFastTravel_done" }, OpenRadio(player));
@@ -121,7 +121,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void T5_Destinations()
+    public void Destinations()
     {
         EntityPlayerLocal player = Start();
         PrefabInstance jen = Prefab(1, 100, "Trader Jen");
@@ -135,7 +135,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void T6_PaidFlightToATradersHelipad()
+    public void PaidFlightToATradersHelipad()
     {
         EntityPlayerLocal player = Start();
         player.world.SetBlockRPC(new Vector3i(1010, 0, 10), new BlockValue { Block = new Block { Properties = { Values = { ["IndexName"] = "Helipad" } } } });
@@ -149,7 +149,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void T6_MarkerNoMoneyAndNoHelipad()
+    public void MarkerNoMoneyAndNoHelipad()
     {
         EntityPlayerLocal player = Start();
         XUiM_PlayerInventory inventory = Dukes(player, 310);
@@ -178,7 +178,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void T7_Respawn()
+    public void Respawn()
     {
         EntityPlayerLocal player = Start();
         player.Health = 0;

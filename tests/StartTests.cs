@@ -7,7 +7,7 @@ public class StartTests
 {
     // The start as the README gives it, with both mods and no BloodSpill.unity3d, fed the moregore commands.
     [Fact]
-    public void M1_M9_StartLoadsBothModsAndRunsMoreGore()
+    public void StartLoadsBothModsAndRunsMoreGore()
     {
         string mods = Game.CopyMods();
         using Process game = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "7DaysToDie.dll")}\" \"{mods}\"") { RedirectStandardInput = true, RedirectStandardOutput = true });
